@@ -16,46 +16,6 @@ using System.Text;
 
 namespace NationalInstruments.RabbitMQConfig.Helpers
 {
-    /// <summary>
-    /// Immutable record of one finished run. Output and ErrorOutput hold the captured text, with
-    /// each line ending in Environment.NewLine.
-    /// </summary>
-    internal sealed class CommandLineExecution
-    {
-        public CommandLineExecution(int exitCode, string output, string errorOutput)
-        {
-            ExitCode = exitCode;
-            Output = output;
-            ErrorOutput = errorOutput;
-        }
-
-        public int ExitCode { get; }
-        public string Output { get; }
-        public string ErrorOutput { get; }
-    }
-
-    /// <summary>
-    /// Inclusive at both ends: VersionRange(3, 5) accepts 3, 4 and 5. When min is greater than max,
-    /// no version is in range.
-    /// </summary>
-    internal struct VersionRange
-    {
-        public VersionRange(int min, int max)
-        {
-            MinVersion = min;
-            MaxVersion = max;
-        }
-
-        public int MinVersion { get; }
-
-        public int MaxVersion { get; }
-
-        public bool IsInRange(int version)
-        {
-            return version >= MinVersion && version <= MaxVersion;
-        }
-    }
-
     internal sealed class CommandLineUtility
     {
         /// <summary>

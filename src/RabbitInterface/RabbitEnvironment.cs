@@ -71,7 +71,7 @@ namespace NationalInstruments.RabbitMQConfig.RabbitInterface
             catch (IOException e)
             {
                 Logger.LogException("Unable to write RabbitMQ environment batch file: " + Paths.RabbitEnvBat, e);
-                throw new ExitCodeException(ExitCode.WriteEnvBatFailed, innerException: e);
+                throw new ExitCodeException(ExitCode.WriteEnvBatFailed, inner: e);
             }
         }
     }

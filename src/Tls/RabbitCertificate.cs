@@ -130,7 +130,7 @@ namespace NationalInstruments.RabbitMQConfig.Tls
             catch (Exception e)
             {
                 Logger.LogException("Failed certificate generation.", e);
-                throw new ExitCodeException(ExitCode.MakeCertificateFailed, innerException: e);
+                throw new ExitCodeException(ExitCode.MakeCertificateFailed, inner: e);
             }
         }
 
