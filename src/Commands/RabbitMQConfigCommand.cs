@@ -61,7 +61,7 @@ namespace NationalInstruments.RabbitMQConfig.Commands
             {
                 // Working directory becomes the Windows folder, so relative paths resolve against
                 // it.
-                Directory.SetCurrentDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+                Directory.SetCurrentDirectory(Paths.WindowsFolder(Environment.GetFolderPath(Environment.SpecialFolder.Windows)));
                 return true;
             }
             catch (Exception e)

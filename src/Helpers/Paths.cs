@@ -81,6 +81,11 @@ namespace NationalInstruments.RabbitMQConfig.Helpers
         public string RabbitEnvBat { get; }
         public string RabbitMQBase { get; }
 
+        /// <summary>
+        /// The given Windows folder, or %SystemRoot% where the runtime leaves it empty, as Mono does.
+        /// </summary>
+        public static string WindowsFolder(string folder) => string.IsNullOrEmpty(folder) ? Environment.GetEnvironmentVariable("SystemRoot") : folder;
+
         private static bool TryGetKeyValue(string keyName, string valueName, bool logErrors, out string keyValue)
         {
             Logger.LogVerbose("  Getting registry value for key {0}, name {1}...", keyName, valueName);

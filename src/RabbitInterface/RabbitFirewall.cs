@@ -16,7 +16,7 @@ namespace NationalInstruments.RabbitMQConfig.RabbitInterface
             _env = environment;
             // With a null environment, netsh inherits this process's environment rather than the
             // broker environment.
-            _netSh = new CommandLineUtility(Path.Combine(System.Environment.SystemDirectory, NetShExeName), null, LogAndContinueOnError);
+            _netSh = new CommandLineUtility(Path.Combine(Paths.WindowsFolder(System.Environment.SystemDirectory), NetShExeName), null, LogAndContinueOnError);
         }
 
         public void CreateFirewallRule(int nodePort, int managementPort)

@@ -31,7 +31,7 @@ namespace NationalInstruments.RabbitMQConfig.RabbitInterface
 
             _erlSrv = new CommandLineUtility(Path.Combine(environment.Paths.ErtsBinPath, ErlServExeName));
 
-            var sysDir = System.Environment.SystemDirectory;
+            var sysDir = Paths.WindowsFolder(System.Environment.SystemDirectory);
             _net = new CommandLineUtility(Path.Combine(sysDir, NetExeName));
             _sc = new CommandLineUtility(Path.Combine(sysDir, ScExeName));
         }

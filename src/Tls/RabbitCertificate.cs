@@ -142,10 +142,9 @@ namespace NationalInstruments.RabbitMQConfig.Tls
             // rights, and OpenExistingOnly makes a missing store fail instead of being created.
             var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
-            var cert = new X509Certificate2(CertPath, string.Empty, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet)
-            {
-                FriendlyName = "NI Skyline SSL Cert"
-            };
+            var cert = new X509Certificate2(CertPath, string.Empty, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            // Mono keeps no friendly names and refuses to set one.
+            try { cert.FriendlyName = "NI Skyline SSL Cert"; } catch (PlatformNotSupportedException) { }
             store.Add(cert);
             store.Close();
             Logger.LogVerbose("Certificate installed.");
