@@ -39,7 +39,7 @@ load_env_bat() {
 
 # The Windows layout under RABBITMQ_BASE, in the variables of Debian's RabbitMQ scripts.
 rabbit_env() {
-    export HOME="$RABBITMQ_BASE" RABBITMQ_CONF_ENV_FILE=/dev/null
+    export HOME="$STATE" RABBITMQ_CONF_ENV_FILE=/dev/null
     export RABBITMQ_MNESIA_BASE="$RABBITMQ_BASE/db" RABBITMQ_LOG_BASE="$RABBITMQ_BASE/log"
     export RABBITMQ_ENABLED_PLUGINS_FILE="$RABBITMQ_BASE/enabled_plugins"
 }

@@ -1,7 +1,8 @@
 #!/bin/bash
 # Stand-in for RabbitMQ's rabbitmq-service.bat: 'install' adds the service RABBITMQ_SERVICENAME
-# with erlsrv.exe, carrying the variables of env.bat and the cookie; 'remove' removes it.
+# (RabbitMQ when env.bat sets none) with erlsrv.exe, carrying the variables of env.bat and the cookie; 'remove' removes it.
 . "$(dirname "$0")/../../../../../common.sh"
+RABBITMQ_SERVICENAME=${RABBITMQ_SERVICENAME:-RabbitMQ}
 erlsrv=$(ls "$ERLANG_HOME"/erts-*/bin/erlsrv.exe | tail -1)
 case $1 in
     install)
