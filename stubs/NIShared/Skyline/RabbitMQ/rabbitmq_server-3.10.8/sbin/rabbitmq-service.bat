@@ -6,7 +6,7 @@ RABBITMQ_SERVICENAME=${RABBITMQ_SERVICENAME:-RabbitMQ}
 erlsrv=$(ls "$ERLANG_HOME"/erts-*/bin/erlsrv.exe | tail -1)
 case $1 in
     install)
-        exec "$erlsrv" add "$RABBITMQ_SERVICENAME" -sname "$RABBITMQ_NODENAME" \
+        exec "$erlsrv" add "$RABBITMQ_SERVICENAME" \
             -e "RABBITMQ_BASE=$RABBITMQ_BASE" -e "RABBITMQ_CONFIG_FILE=$RABBITMQ_CONFIG_FILE" \
             -e "RABBITMQ_DIST_PORT=$RABBITMQ_DIST_PORT" -e "RABBITMQ_NODENAME=$RABBITMQ_NODENAME" \
             -args "$RABBITMQ_SERVER_ADDITIONAL_ERL_ARGS" ;;
