@@ -106,13 +106,15 @@ namespace NationalInstruments.RabbitMQConfig.Helpers
 
                     // Both streams are drained in the background before waiting, so a child that
                     // fills a pipe buffer cannot stall and run into the timeout.
-                    ConsumeReaderAsync(process.StandardOutput, standardOutputBuilder);
-                    ConsumeReaderAsync(process.StandardError, standardErrorBuilder);
+                    var readers = new[] { ConsumeReaderAsync(process.StandardOutput, standardOutputBuilder),
+                        ConsumeReaderAsync(process.StandardError, standardErrorBuilder) };
 
                     // The cast truncates fractional milliseconds; the five-minute default becomes
                     // 300000.
                     if (process.WaitForExit((int)timeout.TotalMilliseconds))
                     {
+                        // The output is read to its end before it is returned.
+                        Task.WaitAll(readers);
                         standardError = standardErrorBuilder.ToString();
                         standardOutput = standardOutputBuilder.ToString();
                         exitCode = process.ExitCode;
