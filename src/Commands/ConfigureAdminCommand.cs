@@ -238,11 +238,12 @@ namespace NationalInstruments.RabbitMQConfig.Commands
 
             if (localhostConfiguration.Password == null)
             {
-                // Generates 32 characters with at least 8 non-alphanumeric ones, then replaces '/'
-                // and '^' with '~'.
+                // Generates 32 characters with at least 8 non-alphanumeric ones, then replaces '/',
+                // '^' and '\' with '~'.
                 localhostConfiguration.Password = Membership.GeneratePassword(32, 8);
                 localhostConfiguration.Password = localhostConfiguration.Password.Replace("/", "~");
                 localhostConfiguration.Password = localhostConfiguration.Password.Replace("^", "~");
+                localhostConfiguration.Password = localhostConfiguration.Password.Replace("\\", "~");
                 const string firstCharSet = "01234567890ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
                 char firstChar;
                 using (var rng = new RNGCryptoServiceProvider())
