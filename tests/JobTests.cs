@@ -75,11 +75,29 @@ namespace NationalInstruments.RabbitMQConfig.Tests
         [Fact]
         public void UnconfigureAdminRemovesAllAndThenFailsWithTheLastCode()
         {
+            void AssertAllRemoved()
+            {
+                Assert.False(File.Exists(Settings) || File.Exists(Cert) || File.Exists(Skyline + "/RabbitMQ/env.bat"));
+                Assert.False(Directory.Exists(Skyline + "/RabbitMQ/db"));
+            }
             Assert.Equal(0, Run("configureAdmin"));
             Assert.Equal(0, Run("unconfigureAdmin"));
-            Assert.False(File.Exists(Settings) || File.Exists(Cert) || File.Exists(Skyline + "/RabbitMQ/env.bat"));
-            Assert.False(Directory.Exists(Skyline + "/RabbitMQ/db"));
+            AssertAllRemoved();
             Assert.Equal((int)ExitCode.RabbitMQServiceRemoveUnexpectedExitCode, Run("--unconfigure-admin"));
+
+            // A failed step does not stop the steps after it.
+            Assert.Equal(0, Run("configureAdmin"));
+            var netsh = Path.Combine(Environment.GetEnvironmentVariable("SystemRoot"), "netsh.exe");
+            File.Move(netsh, netsh + ".away");
+            try
+            {
+                Assert.Equal((int)ExitCode.RemoveFirewallRuleFailed, Run("unconfigureAdmin"));
+            }
+            finally
+            {
+                File.Move(netsh + ".away", netsh);
+            }
+            AssertAllRemoved();
         }
 
         [Theory]

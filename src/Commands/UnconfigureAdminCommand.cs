@@ -37,18 +37,16 @@ namespace NationalInstruments.RabbitMQConfig.Commands
             exit = CallAndMergeExitCode(Service.StopEpmd, exit);
             exit = CallAndMergeExitCode(Service.RemoveRabbitMQService, exit);
 
-            // The steps from here on are not wrapped, so an exception in any of them ends the run
-            // without the remaining deletes.
-            configuration.DeleteConfigurations();
-            Firewall.RemoveFirewallRule();
+            exit = CallAndMergeExitCode(configuration.DeleteConfigurations, exit);
+            exit = CallAndMergeExitCode(Firewall.RemoveFirewallRule, exit);
 
             var cert = new RabbitCertificate(Env, configuration.CertPath);
-            cert.DeleteCertificate();
+            exit = CallAndMergeExitCode(cert.DeleteCertificate, exit);
 
-            DeleteRabbitMQConfig();
-            Plugins.DeletePlugins();
-            DeleteDbDirectory();
-            DeleteEnvironment();
+            exit = CallAndMergeExitCode(DeleteRabbitMQConfig, exit);
+            exit = CallAndMergeExitCode(Plugins.DeletePlugins, exit);
+            exit = CallAndMergeExitCode(DeleteDbDirectory, exit);
+            exit = CallAndMergeExitCode(DeleteEnvironment, exit);
 
             Logger.LogVerboseSectionRule();
             Logger.LogVerbose("RabbitMQ unconfiguration complete.");
