@@ -128,7 +128,7 @@ namespace NationalInstruments.RabbitMQConfig.RabbitInterface
             var cmdLine = CommandLineUtility.WrapBatchCommand(_rabbitCtlBatPath, "add_user " + user + " \"" + password + "\"");
             // Unless we've seen exit code 70, we know that the registration process had finished properly
             _rabbitConfigBat
-                .CallExe(cmdLine, ExitCode.RabbitMQDeleteUserGuestFailed, CommandLineUtility.FilterExitCodes(ExitCode.RabbitMQDeleteUserGuestUnexpectedExitCode, 0, 70));
+                .CallExe(cmdLine, ExitCode.RabbitMQAddUserNiFailed, CommandLineUtility.FilterExitCodes(ExitCode.RabbitMQAddUserNiUnexpectedExitCode, 0, 70));
         }
 
         public void ChangeUserPassword(string user, string password)
