@@ -136,9 +136,9 @@ namespace NationalInstruments.RabbitMQConfig
       using (var file = new StreamReader(_localhostConfFile))
       {
         var jsonFile = file.ReadToEnd();
-        // An empty file is treated like a fresh install, but unlike the missing-file case, Id,
+        // An empty or blank file is treated like a fresh install, but unlike the missing-file case, Id,
         // DisplayName and Port are left as they were before loading.
-        if (string.IsNullOrEmpty(jsonFile))
+        if (string.IsNullOrWhiteSpace(jsonFile))
         {
           _configuration.ExchangeName = DefaultExchangeName;
           _configuration.Host = DefaultHost;
@@ -156,8 +156,8 @@ namespace NationalInstruments.RabbitMQConfig
           try
           {
             // Replaces the whole object, so any field absent from the JSON comes back as null or
-            // zero and is patched by the checks below.
-            _configuration = JsonConvert.DeserializeObject<SkylineConfiguration>(jsonFile);
+            // zero and is patched by the checks below. The JSON null literal is no configuration.
+            _configuration = JsonConvert.DeserializeObject<SkylineConfiguration>(jsonFile) ?? throw new JsonException();
           }
           catch (JsonException)
           {
