@@ -308,18 +308,23 @@ namespace NationalInstruments.RabbitMQConfig.Helpers
             // Children are found by ParentProcessID through WMI and killed depth first, so every
             // process is killed after all its descendants. Each parent's children are searched
             // while that parent is still alive.
-            var searcher = new ManagementObjectSearcher
-                ($"Select * From Win32_Process Where ParentProcessID={pid}");
-            foreach (var element in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher
+                ($"Select * From Win32_Process Where ParentProcessID={pid}"))
+            using (var children = searcher.Get())
             {
-                KillProcessAndChildren(Convert.ToInt32(element["ProcessID"]));
+                foreach (var element in children)
+                {
+                    using (element)
+                        KillProcessAndChildren(Convert.ToInt32(element["ProcessID"]));
+                }
             }
 
             try
             {
                 // An ArgumentException means the process has already exited, so it is ignored.
                 // Other failures propagate to the catch in CallExe.
-                Process.GetProcessById(pid).Kill();
+                using (var process = Process.GetProcessById(pid))
+                    process.Kill();
             }
             catch (ArgumentException) //e.g. not running
             {
