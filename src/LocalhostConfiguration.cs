@@ -44,8 +44,8 @@ namespace NationalInstruments.RabbitMQConfig
     /// Arguments follow PortRange's constructor; the TLS and non-TLS sets differ only in the
     /// preferred ports, so each mode tries its own default first.
     /// </summary>
-    private static readonly PortRange _sslPorts = new PortRange(5673, 49152, 5673, 15673, 25673);
-    private static readonly PortRange _nonSslPorts = new PortRange(5673, 49152, 5674, 15674, 25674);
+    private static readonly PortRange _sslPorts = new PortRange(StartPortRange, EndPortRange, 5673, 15673, 25673);
+    private static readonly PortRange _nonSslPorts = new PortRange(StartPortRange, EndPortRange, 5674, 15674, 25674);
 
     private const string DefaultId = "skyline_localhost";
     private const SkylineConnectionType DefaultConnectionType = SkylineConnectionType.Local;
@@ -144,86 +144,83 @@ namespace NationalInstruments.RabbitMQConfig
           _configuration.Host = DefaultHost;
           _configuration.User = DefaultUser;
           _configuration.Password = DefaultPassword;
-          _configuration.UseTls = true;
+          _configuration.UseTls = DefaultUseTls;
           _configuration.TlsServerName = DefaultTlsServerName;
           _configuration.CertPath = DefaultCertPath;
           SelectPort();
           return;
         }
 
-        using (var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(jsonFile)))
+        try
         {
-          try
-          {
-            // Replaces the whole object, so any field absent from the JSON comes back as null or
-            // zero and is patched by the checks below. The JSON null literal is no configuration.
-            _configuration = JsonConvert.DeserializeObject<SkylineConfiguration>(jsonFile) ?? throw new JsonException();
-          }
-          catch (JsonException)
-          {
-            Logger.LogError($"Existing {_localhostConfFile} file contains invalid json.",
-              ExitCode.MessageBusConfigurationInvalid);
-            Console.WriteLine($"Invalid {_localhostConfFile} file");
-            throw new ExitCodeException(ExitCode.MessageBusConfigurationInvalid);
-          }
+          // Replaces the whole object, so any field absent from the JSON comes back as null or
+          // zero and is patched by the checks below. The JSON null literal is no configuration.
+          _configuration = JsonConvert.DeserializeObject<SkylineConfiguration>(jsonFile) ?? throw new JsonException();
+        }
+        catch (JsonException)
+        {
+          Logger.LogError($"Existing {_localhostConfFile} file contains invalid json.",
+            ExitCode.MessageBusConfigurationInvalid);
+          Console.WriteLine($"Invalid {_localhostConfFile} file");
+          throw new ExitCodeException(ExitCode.MessageBusConfigurationInvalid);
+        }
 
-          if (string.IsNullOrEmpty(_configuration.Id))
-          {
-            _configuration.Id = DefaultId;
-            _writeConfiguration = true;
-          }
+        if (string.IsNullOrEmpty(_configuration.Id))
+        {
+          _configuration.Id = DefaultId;
+          _writeConfiguration = true;
+        }
 
-          if (string.IsNullOrEmpty(_configuration.DisplayName))
-          {
-            _configuration.DisplayName = DefaultDisplayName;
-            _writeConfiguration = true;
-          }
+        if (string.IsNullOrEmpty(_configuration.DisplayName))
+        {
+          _configuration.DisplayName = DefaultDisplayName;
+          _writeConfiguration = true;
+        }
 
-          if (string.IsNullOrEmpty(_configuration.ExchangeName))
-          {
-            _configuration.ExchangeName = DefaultExchangeName;
-            _writeConfiguration = true;
-          }
+        if (string.IsNullOrEmpty(_configuration.ExchangeName))
+        {
+          _configuration.ExchangeName = DefaultExchangeName;
+          _writeConfiguration = true;
+        }
 
-          if (string.IsNullOrEmpty(_configuration.Host))
-          {
-            _configuration.Host = DefaultHost;
-            _writeConfiguration = true;
-          }
+        if (string.IsNullOrEmpty(_configuration.Host))
+        {
+          _configuration.Host = DefaultHost;
+          _writeConfiguration = true;
+        }
 
-          // A zero or negative port means none was saved; SelectPort picks one based on the loaded
-          // UseTls value.
-          if (_configuration.Port <= 0)
-          {
-            SelectPort();
-          }
+        // A zero or negative port means none was saved; SelectPort picks one based on the loaded
+        // UseTls value.
+        if (_configuration.Port <= 0)
+        {
+          SelectPort();
+        }
 
-          if (string.IsNullOrEmpty(_configuration.User))
-          {
-            _configuration.User = DefaultUser;
-            _writeConfiguration = true;
-          }
+        if (string.IsNullOrEmpty(_configuration.User))
+        {
+          _configuration.User = DefaultUser;
+          _writeConfiguration = true;
+        }
 
-          // A password containing '^' is discarded and regenerated later; generated passwords have
-          // '^' replaced for the same reason.
-          if (_configuration.Password == null || _configuration.Password.Contains("^"))
-          {
-            _configuration.Password = DefaultPassword;
-            _writeConfiguration = true;
-          }
+        // A password containing '^' is discarded and regenerated later; generated passwords have
+        // '^' replaced for the same reason.
+        if (_configuration.Password == null || _configuration.Password.Contains("^"))
+        {
+          _configuration.Password = DefaultPassword;
+          _writeConfiguration = true;
+        }
 
-          // Only null is replaced; an empty TlsServerName is kept as loaded.
-          if (_configuration.TlsServerName == null)
-          {
-            _configuration.TlsServerName = DefaultTlsServerName;
-            _writeConfiguration = true;
-          }
+        // Only null is replaced; an empty TlsServerName is kept as loaded.
+        if (_configuration.TlsServerName == null)
+        {
+          _configuration.TlsServerName = DefaultTlsServerName;
+          _writeConfiguration = true;
+        }
 
-          if (string.IsNullOrEmpty(_configuration.CertPath))
-          {
-            _configuration.CertPath = DefaultCertPath;
-            _writeConfiguration = true;
-          }
+        if (string.IsNullOrEmpty(_configuration.CertPath))
+        {
+          _configuration.CertPath = DefaultCertPath;
+          _writeConfiguration = true;
         }
       }
     }
