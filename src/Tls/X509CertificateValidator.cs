@@ -19,7 +19,7 @@ namespace NationalInstruments.RabbitMQConfig.Tls
         {
             try
             {
-                var certChain = new X509Certificate2(path);
+                var certificate = new X509Certificate2(path);
                 var chain = new X509Chain
                 {
                     ChainPolicy =
@@ -27,21 +27,20 @@ namespace NationalInstruments.RabbitMQConfig.Tls
                         RevocationMode = X509RevocationMode.NoCheck
                     }
                 };
-                chain.Build(certChain);
+                chain.Build(certificate);
 
-                CertificateParameters parameters = null;
                 var oid = new CERTENROLLLib.CObjectId();
                 oid.InitializeFromName(CERTENROLLLib.CERTENROLL_OBJECTID.XCN_OID_SUBJECT_ALT_NAME2);
                 // The SAN extension is looked up by its object identifier; without it the
                 // certificate is always treated as invalid.
-                var extension = certChain.Extensions[oid.Value];
+                var extension = certificate.Extensions[oid.Value];
                 if (extension == null)
                 {
                     Logger.LogVerbose("  Certificate has no SANs");
                     return false;
                 }
 
-                parameters = new CertificateParameters();
+                var parameters = new CertificateParameters();
                 // CertEnroll decodes base64, so the raw extension bytes are encoded first.
                 DecodeSubjectAltNames(Convert.ToBase64String(extension.RawData), CERTENROLLLib.EncodingType.XCN_CRYPT_STRING_BASE64, parameters);
 
@@ -76,20 +75,14 @@ namespace NationalInstruments.RabbitMQConfig.Tls
         
         private static void DecodeSubjectAltNames(string extData, CERTENROLLLib.EncodingType encoding, CertificateParameters parameters)
         {
-            CERTENROLLLib.IAlternativeName name;
-            CERTENROLLLib.AlternativeNameType nameType;
-
             var altNames = new CERTENROLLLib.CX509ExtensionAlternativeNames();
             altNames.InitializeDecode(encoding, extData);
 
             // SAN kinds other than DNS and IP are skipped, so they never count towards the
             // required names.
-            foreach (CERTENROLLLib.IAlternativeName objName in altNames.AlternativeNames)
+            foreach (CERTENROLLLib.IAlternativeName name in altNames.AlternativeNames)
             {
-                name = objName;
-                nameType = name.Type;
-
-                switch (nameType)
+                switch (name.Type)
                 {
                     case CERTENROLLLib.AlternativeNameType.XCN_CERT_ALT_NAME_DNS_NAME:
                         {
