@@ -182,7 +182,7 @@ namespace NationalInstruments.RabbitMQConfig
                     return new VerifyCertificateCommand(requestedVersion);
 
                 default:
-                    throw new ExitCodeException(Logger.LogError($"No command was specified.", ExitCode.InvalidCommandSpecified));
+                    throw new ExitCodeException(Logger.LogError("No command was specified.", ExitCode.InvalidCommandSpecified));
             }
         }
     }

@@ -129,8 +129,7 @@ namespace NationalInstruments.RabbitMQConfig.Tls
             // null/empty and not duplicates.
             try
             {
-                var id = Dns.GetHostEntry(string.Empty);
-                fullyQualifiedHostName = id.HostName;
+                fullyQualifiedHostName = Dns.GetHostEntry(string.Empty).HostName;
             }
             catch (SocketException)
             {
