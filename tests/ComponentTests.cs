@@ -11,9 +11,9 @@ using Xunit;
 namespace NationalInstruments.RabbitMQConfig.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on.
+    /// The parts that the commands rest on.
     /// </summary>
-    public class RuleTests
+    public class ComponentTests
     {
         [Fact]
         public void PortRangeSkipsListenersAndFailsWhenNoneIsFree()
@@ -53,7 +53,7 @@ namespace NationalInstruments.RabbitMQConfig.Tests
         [Fact]
         public void LocalhostConfigurationFillsDefaultsAndRewritesTheFile()
         {
-            var file = JobTests.Skyline + "/SkylineConfigurations/skyline_localhost.json";
+            var file = CommandTests.Skyline + "/SkylineConfigurations/skyline_localhost.json";
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, "{\"Port\": 6000, \"Password\": \"a^b\", \"UseTls\": false, \"TlsServerName\": \"\"}");
             var configuration = new LocalhostConfiguration(new RabbitEnvironment());

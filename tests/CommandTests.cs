@@ -12,16 +12,16 @@ using Xunit;
 namespace NationalInstruments.RabbitMQConfig.Tests
 {
     /// <summary>
-    /// Each job through Program.Main, as the start command runs it: after stubs/setup, on the
+    /// Each command through Program.Main, as the start command runs it: after stubs/setup, on the
     /// stand-ins of stubs/ and Debian's broker.
     /// </summary>
-    public class JobTests
+    public class CommandTests
     {
         internal const string Skyline = "/var/lib/rabbitmqconfig/ProgramData/Skyline";
         private const string Settings = Skyline + "/SkylineConfigurations/skyline_localhost.json";
         private const string Cert = Skyline + "/Certificates/rabbitmq-server/rabbitmq-server.cer";
 
-        static JobTests()
+        static CommandTests()
         {
             var stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
             Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(stubs, "Windows"));
