@@ -24,10 +24,9 @@ namespace NationalInstruments.RabbitMQConfig.RabbitInterface
             _rabbitServiceBatPath = Path.Combine(environment.Paths.RabbitBinPath, BatName);
             _rabbitConfigBat = factory.CreateCommandLineUtility();
 
-            _epmdExePath = Path.Combine(environment.Paths.ErtsBinPath, EpmdExeName);
             // With no environment and no checker, epmd runs in this process's environment and the
             // default check expects exit code 0.
-            _epmd = new CommandLineUtility(_epmdExePath);
+            _epmd = new CommandLineUtility(Path.Combine(environment.Paths.ErtsBinPath, EpmdExeName));
 
             _erlSrv = new CommandLineUtility(Path.Combine(environment.Paths.ErtsBinPath, ErlServExeName));
 
@@ -146,7 +145,6 @@ namespace NationalInstruments.RabbitMQConfig.RabbitInterface
         private readonly RabbitEnvironment _env;
         private readonly RabbitControl _rabbitCtl;
         private readonly string _rabbitServiceBatPath;
-        private readonly string _epmdExePath;
         private readonly CommandLineUtility _rabbitConfigBat;
         private readonly CommandLineUtility _epmd;
         private readonly CommandLineUtility _erlSrv;
